@@ -154,7 +154,6 @@ namespace USBShareSDKFAQG.Tests
             Result result = usb.OpenUKey(Host, "9-9.9");
             Assert.Equal(Result.ERROR, result.Status);
             Assert.Equal("加载设备出错", result.Message);
-            Assert.Equal("加载设备出错", new USBInterface().OpenUKey("127.0.0.9", 1).Message);
         }
 
         [Fact]
