@@ -258,63 +258,55 @@ int interface_detach_port(const char *insid, char **json, int *len)
     return 0;
 }
 
-/* Finds the device for a host's call; an unknown host gives a non-zero return, an unknown
- * device a return of 0 with a non-zero status. */
-static int device_call(device_t *d, const char *host, char **json, int *len, int *done)
+enum { UNSHARE, PRESS, RESET };
+
+/* Acts on a host's device; an unknown host gives a non-zero return, an unknown device a
+ * return of 0 with a non-zero status. Called with hub_lock held. */
+static int device_call(const char *host, device_t *d, int op, char **json, int *len)
 {
-    *done = 1;
+    static const char *done[] = { "unshared", "pressed", "reset" };
     if (!has_host(host))
         return answer(json, len, 1, "unknown host");
     if (d == NULL) {
         answer(json, len, 1, "unknown device");
         return 0;
     }
-    *done = 0;
+    if (op == UNSHARE) {
+        d->shared = 0;
+        release(d);
+    } else if (op == PRESS) {
+        d->presses++;
+    } else {
+        d->resets++;
+    }
+    answer(json, len, 0, done[op]);
     return 0;
 }
 
 int interface_unattach_device(const char *host, const char *busid, char **json, int *len)
 {
-    int done;
     pthread_mutex_lock(&hub_lock);
-    device_t *d = find_busid(host, busid);
-    int ret = device_call(d, host, json, len, &done);
-    if (!done) {
-        d->shared = 0;
-        release(d);
-        answer(json, len, 0, "unshared");
-    }
+    int ret = device_call(host, find_busid(host, busid), UNSHARE, json, len);
     pthread_mutex_unlock(&hub_lock);
     return ret;
 }
 
 int interface_epress_device(const char *host, const char *busid, char **json, int *len)
 {
-    int done;
     pthread_mutex_lock(&hub_lock);
-    device_t *d = find_busid(host, busid);
-    int ret = device_call(d, host, json, len, &done);
-    if (!done) {
-        d->presses++;
-        answer(json, len, 0, "pressed");
-    }
+    int ret = device_call(host, find_busid(host, busid), PRESS, json, len);
     pthread_mutex_unlock(&hub_lock);
     return ret;
 }
 
 int interface_reset_device(const char *host, int index, char **json, int *len)
 {
-    int done;
     pthread_mutex_lock(&hub_lock);
     device_t *d = NULL;
     for (int i = 0; i < device_count; i++)
         if (strcmp(devices[i].host, host) == 0 && devices[i].index == index)
             d = &devices[i];
-    int ret = device_call(d, host, json, len, &done);
-    if (!done) {
-        d->resets++;
-        answer(json, len, 0, "reset");
-    }
+    int ret = device_call(host, d, RESET, json, len);
     pthread_mutex_unlock(&hub_lock);
     return ret;
 }
