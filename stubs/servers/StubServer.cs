@@ -168,9 +168,9 @@ namespace ServerStub
                     record.Remove("password");
                     return Platform("0", "ok", "success", "result", record);
                 case "queryList":
-                    string[,] fields = { { "comname", "comname" }, { "devip", "devip" }, { "keyindex ", "keyindex" }, { "userid", "userid" } };
-                    JArray found = new JArray(ukeys.Where(k => Enumerable.Range(0, 4).All(i =>
-                        string.IsNullOrEmpty((string)args[fields[i, 0]]) || (string)args[fields[i, 0]] == (string)k[fields[i, 1]])));
+                    // Field names are trimmed: the SDK sends "keyindex " with a trailing space.
+                    JArray found = new JArray(ukeys.Where(k => args.Properties().All(p =>
+                        string.IsNullOrEmpty((string)p.Value) || (string)p.Value == (string)k[p.Name.Trim()])));
                     return Platform("0", "ok", "success", "result", found);
                 case "updateUkey":
                     JArray items = (JArray)args["data"];
