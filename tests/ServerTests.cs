@@ -39,6 +39,11 @@ namespace USBShareSDKFAQG.Tests
             return port;
         }
 
+        static bool InitPlatform(string host, string userKey, string password)
+        {
+            return PlatformApi.Init(new JObject { { "host", host }, { "user_key", userKey }, { "user_password", password } }.ToString());
+        }
+
         public ServerTests()
         {
             string file = Path.GetTempFileName();
@@ -47,7 +52,7 @@ namespace USBShareSDKFAQG.Tests
             server = new StubServer(file, prefix);
             server.Start();
             USBServer.WebHost = prefix;
-            Assert.True(PlatformApi.Init("{\"host\":\"" + prefix.TrimEnd('/') + "\",\"user_key\":\"k1\",\"user_password\":\"p@ss\"}"));
+            Assert.True(InitPlatform(prefix.TrimEnd('/'), "k1", "p@ss"));
         }
 
         public void Dispose()
@@ -172,11 +177,11 @@ namespace USBShareSDKFAQG.Tests
             Assert.False(PlatformApi.Init(null));
             Assert.Equal(Result.OK, PlatformApi.Login("bob", "pw").Status);
 
-            Assert.True(PlatformApi.Init("{\"host\":\"" + prefix.TrimEnd('/') + "\",\"user_key\":\"k1\",\"user_password\":\"wrong\"}"));
+            Assert.True(InitPlatform(prefix.TrimEnd('/'), "k1", "wrong"));
             Assert.Equal("bad signature", PlatformApi.Login("bob", "pw").Message);
-            Assert.True(PlatformApi.Init("{\"host\":\"" + prefix.TrimEnd('/') + "\",\"user_key\":\"\",\"user_password\":\"p@ss\"}"));
+            Assert.True(InitPlatform(prefix.TrimEnd('/'), "", "p@ss"));
             Assert.Equal("错误：user_key为空", PlatformApi.QueryList("", "", "", "").Message);
-            Assert.True(PlatformApi.Init("{\"host\":\"" + prefix + "missing\",\"user_key\":\"k1\",\"user_password\":\"p@ss\"}"));
+            Assert.True(InitPlatform(prefix + "missing", "k1", "p@ss"));
             Result network = PlatformApi.Login("bob", "pw");
             Assert.Equal(Result.ERROR, network.Status);
             Assert.Equal("网络错误：404", network.Message);
