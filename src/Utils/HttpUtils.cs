@@ -115,7 +115,7 @@ namespace USBShareSDKFAQG.Utils
             try
             {
                 m_cookieFile = file;
-                using (Stream sr = File.Open(file, FileMode.Open))
+                using (Stream sr = File.Open(file, FileMode.Open, FileAccess.Read))
                 using (StreamReader reader = new StreamReader(sr, Encoding.UTF8))
                 {
                     JArray list = JArray.Parse(reader.ReadToEnd());
@@ -273,6 +273,11 @@ namespace USBShareSDKFAQG.Utils
                 {
                     ret = -1;
                 }
+                // The error answer holds its connection until it is closed.
+                if (response2 != null)
+                {
+                    response2.Close();
+                }
             }
             catch (SystemException)
             {
@@ -379,6 +384,11 @@ namespace USBShareSDKFAQG.Utils
                 else
                 {
                     ret = -1;
+                }
+                // The error answer holds its connection until it is closed.
+                if (response2 != null)
+                {
+                    response2.Close();
                 }
             }
             finally
