@@ -23,6 +23,10 @@ namespace USBShareSDKFAQG.Tests
             string copy = Path.GetTempFileName();
             Assert.True(StringUtils.FileDecodeBase64(StringUtils.FileEncodeBase64(source), copy));
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(copy));
+            using (File.AppendText(source))
+            {
+                Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(copy)), StringUtils.FileEncodeBase64(source));
+            }
 
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", StringUtils.MD5Encode("abc"));
             Assert.Equal("bc", StringUtils.FindString("a[bc]d[e]", "[", "]"));

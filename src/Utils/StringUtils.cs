@@ -25,12 +25,12 @@ namespace USBShareSDKFAQG.Utils
     {
         /// <summary>
         /// Reads the whole file into memory. The length is cast to int, which limits this to files
-        /// under 2 GB.
+        /// under 2 GB. The file is opened for reading only, and may be open for writing elsewhere.
         /// </summary>
         public static string FileEncodeBase64(string fileName)
         {
             FileInfo fileInfo = new FileInfo(fileName);
-            using (BinaryReader reader = new BinaryReader(new FileStream(fileName, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 byte[] file = reader.ReadBytes((int)fileInfo.Length);
                 return Convert.ToBase64String(file);
@@ -96,10 +96,18 @@ namespace USBShareSDKFAQG.Utils
             return src.Substring(pos1, pos2 - pos1);
         }
         
+        /// <summary>
+        /// One generator serves every call; a new one per call, seeded from the clock, repeats the
+        /// same value within the clock's resolution.
+        /// </summary>
+        private static Random m_random = new Random();
+
         public static string RandomString()
         {
-            Random rd = new Random();
-            return rd.NextDouble().ToString();
+            lock (m_random)
+            {
+                return m_random.NextDouble().ToString();
+            }
         }
 
         /// <summary>
@@ -169,13 +177,15 @@ namespace USBShareSDKFAQG.Utils
         }
         /// <summary>
         /// Encodes one char at a time with uppercase escapes, e.g. "/" gives "%2F". UrlEncode turns
-        /// a space into "+", which has length 1, so a space stays a literal space.
+        /// a space into "+", which has length 1, so a space stays a literal space. A surrogate pair
+        /// is encoded as one character.
         /// </summary>
         public static string URLEncode2(string val)
         {
             StringBuilder sb1 = new StringBuilder();
-            foreach (char c in val)
+            for (int i = 0; i < val.Length; i++)
             {
+                string c = char.IsSurrogatePair(val, i) ? val.Substring(i++, 2) : val[i].ToString();
                 if (HttpUtility.UrlEncode(c.ToString()).Length > 1)
                 {
                     sb1.Append(HttpUtility.UrlEncode(c.ToString()).ToUpper());
