@@ -31,12 +31,9 @@ namespace USBShareSDKFAQG
             JObject jsonp = new JObject();
             jsonp.Add("terminalid", terminalid);
             jsonp.Add("usbindex", usbindex);
-            string data = jsonp.ToString();
+            // Written compact, with the values as given.
+            string data = jsonp.ToString(Formatting.None);
             string returnStr = "";
-            // Strips line breaks and spaces so the body goes out compact; this also removes spaces
-            // inside a string value such as a terminal id.
-            data = data.Replace("\r\n", "");
-            data = data.Replace(" ", "");
 
             // Any status other than 1 in the reply is reported as ERROR with the server's message.
             int httpResult = HttpUtils.URLToString(ConfigObject.WebHost + "index.php?m=usbip&c=interface&a=s_usbport_detail&p=json", data, out returnStr);
@@ -128,10 +125,8 @@ namespace USBShareSDKFAQG
                     jsonp.Add("terminalid", terminalid);
                     jsonp.Add("host", host);
                     jsonp.Add("status", status);
-                    string data = jsonp.ToString();
+                    string data = jsonp.ToString(Formatting.None);
                     string returnStr = "";
-                    data = data.Replace("\r\n", "");
-                    data = data.Replace(" ", "");
                     HttpUtils.URLToString(ConfigObject.WebHost + "index.php?m=usbip&c=interface&a=s_terminal_status&p=json", data, out returnStr);
                 }
                 catch (System.Exception)
