@@ -416,6 +416,8 @@ namespace USBShareSDKFAQG {
                 ret.Message = "加载设备出错";
                 DebugLog.Out("");
                 m_lock.Set();
+                m_atachEvent.Close();
+                m_atachEvent = null;
                 return ret;
             }
             // The shared lock is released on both paths out of the wait.
@@ -581,8 +583,8 @@ namespace USBShareSDKFAQG {
                     DebugLog.Out("按键失败2,code="+ rece.ToString());
                     return ret;
                 }
-                // Any exception, including a reply that is not JSON, leaves the result at ERROR
-                // with an empty message.
+                // Any exception, including a reply that is not JSON, is logged and leaves the
+                // result at ERROR with an empty message.
                 dynamic json = JsonConvert.DeserializeObject(str);
 
                 int code = json.status;
@@ -600,6 +602,7 @@ namespace USBShareSDKFAQG {
                 }
 
             } catch (Exception e) {
+                DebugLog.Out("ClickKey2 Exception：" + e.Message);
             }
             return ret;
         }
@@ -649,6 +652,7 @@ namespace USBShareSDKFAQG {
             }
             catch (Exception e)
             {
+                DebugLog.Out("ResetUSB Exception：" + e.Message);
             }
             return ret;
         }
@@ -790,9 +794,9 @@ namespace USBShareSDKFAQG {
 
         public static bool IsLocalMacAddress(string macAddress) {
             try {
-                // Dashes and spaces are removed so "AA-BB-CC-DD-EE-FF" matches the hex-only form
-                // PhysicalAddress.ToString gives.
-                macAddress = macAddress.Trim();
+                // Dashes and spaces are removed and letters uppercased so "aa-bb-cc-dd-ee-ff" matches
+                // the hex-only form PhysicalAddress.ToString gives.
+                macAddress = macAddress.Trim().ToUpper();
                 macAddress = macAddress.Replace("-", "");
                 macAddress = macAddress.Replace(" ", "");
 

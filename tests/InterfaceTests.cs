@@ -219,7 +219,7 @@ namespace USBShareSDKFAQG.Tests
             NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().First(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
             string mac = string.Join("-", nic.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
             Assert.True(USBInterface.IsLocalMacAddress(" " + mac + " "));
-            Assert.False(USBInterface.IsLocalMacAddress(mac.ToLower()));
+            Assert.True(USBInterface.IsLocalMacAddress(mac.ToLower()));
             Assert.False(USBInterface.IsLocalMacAddress(null));
         }
     }
