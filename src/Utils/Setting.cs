@@ -95,23 +95,26 @@ namespace USBShareSDKFAQG.Utils
 
         /// <summary>
         /// Rewrites the file from the dictionary, so comment lines and the original line order are
-        /// lost.
+        /// lost. Returns false, with the file closed, when it cannot be written.
         /// </summary>
-        public void SaveConfig()
+        public bool SaveConfig()
         {
             try
             {
-                StreamWriter sw = new StreamWriter(m_configFile);
-                foreach (KeyValuePair<string,string> item in m_items)
+                using (StreamWriter sw = new StreamWriter(m_configFile))
                 {
-                    sw.WriteLine(string.Format("{0}={1}", item.Key, item.Value));
+                    foreach (KeyValuePair<string,string> item in m_items)
+                    {
+                        sw.WriteLine(string.Format("{0}={1}", item.Key, item.Value));
+                    }
                 }
-                sw.Close();
+                return true;
             }
             catch (Exception ex)
             {
                 DebugLog.Out(ex.StackTrace + ex.Message);
             }
+            return false;
         }
 
         /// <summary>
