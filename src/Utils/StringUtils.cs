@@ -186,9 +186,9 @@ namespace USBShareSDKFAQG.Utils
             for (int i = 0; i < val.Length; i++)
             {
                 string c = char.IsSurrogatePair(val, i) ? val.Substring(i++, 2) : val[i].ToString();
-                if (HttpUtility.UrlEncode(c.ToString()).Length > 1)
+                if (HttpUtility.UrlEncode(c).Length > 1)
                 {
-                    sb1.Append(HttpUtility.UrlEncode(c.ToString()).ToUpper());
+                    sb1.Append(HttpUtility.UrlEncode(c).ToUpper());
                 }
                 else
                 {
