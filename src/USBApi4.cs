@@ -31,7 +31,7 @@ namespace USBShareSDKFAQG
         public static extern int interface_get_free_instid();
 
         [DllImport("interface4.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        public static extern int is_on_line([MarshalAs(UnmanagedType.LPStr)]string processName);
+        public static extern int is_on_line([MarshalAs(UnmanagedType.LPStr)]string host);
 
         [DllImport("interface4.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         public static extern int interface_init();

@@ -258,21 +258,21 @@ namespace USBShareSDKFAQG {
             // terminator.
             StringBuilder status = new StringBuilder(128 + 1);
             USBApi4.interface_port_status(status, 128);
-            string aaa = "";
+            string portBits = "";
             // Each character becomes "0" when it is a null character and "1" otherwise, giving one
             // digit per position.
             for (int i = 0; i < status.Length; i++)
             {
                 if (status[i] == '\0')
                 {
-                    aaa += "0";
+                    portBits += "0";
                 }
                 else
                 {
-                    aaa += "1";
+                    portBits += "1";
                 }
             }
-            return aaa;
+            return portBits;
         }
 
         /// <summary>
@@ -371,7 +371,7 @@ namespace USBShareSDKFAQG {
             m_atachThread = new Thread(() => {
                 //执行加载
                 IntPtr pret = IntPtr.Zero;
-                int retcode = 0;
+                int len = 0;
 
                 if (OnUsbStatusEvent != null) {
                     OnUsbStatusEvent(devip, busid, 2);
@@ -383,7 +383,7 @@ namespace USBShareSDKFAQG {
                 try {
                     // Short pause before the native attach call.
                     Thread.Sleep(100);
-                    USBApi4.interface_attach_device(devip, busid, insid, ref pret, ref retcode);
+                    USBApi4.interface_attach_device(devip, busid, insid, ref pret, ref len);
 
                     var retStr = Marshal.PtrToStringAnsi(pret);
                     DebugLog.Out("USBApi4.interface_attach_device:" + busid + retStr);
@@ -484,16 +484,16 @@ namespace USBShareSDKFAQG {
             ret.Message = "";
             
             IntPtr pRe = IntPtr.Zero;
-            int retcode=0;
+            int len=0;
             // Detach is by instance id, not bus id, so it uses the id stored by the last OpenUKey.
-            var str = USBApi4.interface_detach_port(m_insid.ToString(), ref pRe, ref retcode);
+            var nativeRet = USBApi4.interface_detach_port(m_insid.ToString(), ref pRe, ref len);
             var retstr = Marshal.PtrToStringAnsi(pRe);
             DebugLog.Out("USBApi4.interface_detach_port:" + m_busid+"    "+ retstr);
             USBApi4.interface_freestring(pRe);
 
          
             // A nonzero native return fails before the reply is parsed as JSON.
-            if (str != 0)
+            if (nativeRet != 0)
             {
                 ret.Status = Result.ERROR;
                 ret.Message = "释放失败：" + retstr;
@@ -567,20 +567,20 @@ namespace USBShareSDKFAQG {
             ret.Status = Result.ERROR;
             ret.Message = "";
             IntPtr pRe = IntPtr.Zero;
-            int retcode = 0;
+            int len = 0;
             try {
                 // A nonzero native return means failure without looking at the reply; otherwise
                 // the JSON status field decides.
-                int rece = USBApi4.interface_epress_device(host, busid, ref pRe, ref retcode);
+                int nativeRet = USBApi4.interface_epress_device(host, busid, ref pRe, ref len);
                 string str = Marshal.PtrToStringAnsi(pRe);
                 DebugLog.Out("USBApi4.interface_epress_device:" + str);
                 USBApi4.interface_freestring(pRe);
               
-                if (rece != 0)
+                if (nativeRet != 0)
                 {
                     ret.Status = Result.ERROR;
                     ret.Message = "按键失败";
-                    DebugLog.Out("按键失败2,code="+ rece.ToString());
+                    DebugLog.Out("按键失败2,code="+ nativeRet.ToString());
                     return ret;
                 }
                 // Any exception, including a reply that is not JSON, is logged and leaves the
@@ -616,22 +616,22 @@ namespace USBShareSDKFAQG {
             ret.Status = Result.ERROR;
             ret.Message = "";
             IntPtr pRe = IntPtr.Zero;
-            int retcode = 0;
+            int len = 0;
             try
             {
 
                 // Same pattern as ClickKey2, but the device is chosen by key number instead of bus
                 // id.
-                int rece = USBApi4.interface_reset_device(host, index, ref pRe, ref retcode);
+                int nativeRet = USBApi4.interface_reset_device(host, index, ref pRe, ref len);
                 string str = Marshal.PtrToStringAnsi(pRe);
                 DebugLog.Out("USBApi4.interface_reset_device:" + str);
                 USBApi4.interface_freestring(pRe);
                
-                if (rece != 0)
+                if (nativeRet != 0)
                 {
                     ret.Status = Result.ERROR;
                     ret.Message = "重置失败";
-                    DebugLog.Out("重置失败2,code=" + rece.ToString());
+                    DebugLog.Out("重置失败2,code=" + nativeRet.ToString());
                     return ret;
                 }
                 dynamic json = JsonConvert.DeserializeObject(str);
@@ -745,7 +745,7 @@ namespace USBShareSDKFAQG {
 
                 json.Add("userid", userid);
 
-                json.Add("tick", ticks.ToString());
+                json.Add("tick", ticks);
 
                 json.Add("sign", userSign);
 
