@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 using System.Web;
 using Newtonsoft.Json;
@@ -124,13 +125,12 @@ namespace USBShareSDKFAQG
             // The signature uses the static user_key, not the parameter; the parameter is only
             // checked for emptiness above.
             string sig = SigStr(PlatformApi.user_key, user_password, call_time, postdata);
-            string get_url = url;
             // Only the data field is URL-encoded for the form body; the signature is computed over
             // the unencoded text.
-            string send_post = "user_key=" + PlatformApi.user_key + "&data=" + USBShareSDKFAQG.Utils.StringUtils.URLEncode(postdata) + "&call_time=" + call_time + "&sig=" + sig;
+            string send_post = "user_key=" + PlatformApi.user_key + "&data=" + StringUtils.URLEncode(postdata) + "&call_time=" + call_time + "&sig=" + sig;
             string text;
-            int status = HttpUtils.URLToString(get_url, send_post, out text, "", "", "application/x-www-form-urlencoded; charset=UTF-8");
-            if (status == 200)
+            int status = HttpUtils.URLToString(url, send_post, out text, "", "", "application/x-www-form-urlencoded; charset=UTF-8");
+            if (status == (int)HttpStatusCode.OK)
             {
                 ret.Status = Result.OK;
                 ret.Message = text;

@@ -168,7 +168,7 @@ namespace USBShareSDKFAQG.Utils
         {
             long i = 1;
             foreach (byte b in Guid.NewGuid().ToByteArray())
-                i *= ((int)b + 1);
+                i *= b + 1;
             return string.Format("{0:x}", i - DateTime.Now.Ticks);
         }
         public static string URLEncode(string val)
