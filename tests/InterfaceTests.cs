@@ -20,7 +20,7 @@ namespace USBShareSDKFAQG.Tests
             "127.0.0.1 2 1-1.1.2.1.6 163c 5489 # second key\n" +
             "127.0.0.1 17 1-1.1.2.2.5 0781 5581 usb3\n";
 
-        public static void StartHub(string lines)
+        internal static void StartHub(string lines)
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, lines);
