@@ -51,12 +51,12 @@ namespace USBShareSDKFAQG.Utils
                 content = content.Replace("\r\n", "\n");
 
                 string[] lines = content.Split('\n');
-                foreach (string o in lines) {
+                foreach (string line in lines) {
                     // Lines shorter than 3 characters, lines starting with '#', and lines without
                     // '=' are skipped.
-                    if (o.Length >= 3 && !o.Substring(0, 1).Equals("#"))
+                    if (line.Length >= 3 && !line.Substring(0, 1).Equals("#"))
                     {
-                        string[] kv = o.Split('=');
+                        string[] kv = line.Split('=');
                         string k = "";
                         string v = "";
                         if (kv.Length == 2)
@@ -69,7 +69,7 @@ namespace USBShareSDKFAQG.Utils
                             k = kv[0].Trim().ToLower();
                             // Everything after the first '=' is kept untrimmed, e.g. "url = a=b"
                             // gives key "url" and value " a=b".
-                            v = o.Substring(o.IndexOf('=') + 1);
+                            v = line.Substring(line.IndexOf('=') + 1);
                         }
                         else
                         {
