@@ -273,11 +273,8 @@ namespace USBShareSDKFAQG.Utils
                 {
                     ret = -1;
                 }
-                // The error answer holds its connection until it is closed.
-                if (response2 != null)
-                {
-                    response2.Close();
-                }
+                // The error answer holds its connection until the finally below closes it.
+                response = response2;
             }
             catch (SystemException)
             {
@@ -385,11 +382,8 @@ namespace USBShareSDKFAQG.Utils
                 {
                     ret = -1;
                 }
-                // The error answer holds its connection until it is closed.
-                if (response2 != null)
-                {
-                    response2.Close();
-                }
+                // The error answer holds its connection until the finally below closes it.
+                response = response2;
             }
             finally
             {
