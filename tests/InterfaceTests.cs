@@ -22,9 +22,7 @@ namespace USBShareSDKFAQG.Tests
 
         internal static void StartHub(string lines)
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, lines);
-            Environment.SetEnvironmentVariable("INTERFACE4_HUB", file);
+            Environment.SetEnvironmentVariable("INTERFACE4_HUB", UtilsTests.TempFile(lines));
             Assert.Equal(0, USBInterface.Initial());
         }
 

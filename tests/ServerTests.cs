@@ -46,10 +46,8 @@ namespace USBShareSDKFAQG.Tests
 
         public ServerTests()
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, Data);
             prefix = "http://127.0.0.1:" + FreePort() + "/";
-            server = new StubServer(file, prefix);
+            server = new StubServer(UtilsTests.TempFile(Data), prefix);
             server.Start();
             USBServer.WebHost = prefix;
             Assert.True(InitPlatform(prefix.TrimEnd('/'), "k1", "p@ss"));
@@ -220,8 +218,7 @@ namespace USBShareSDKFAQG.Tests
         [Fact]
         public void CookiesSavedToAndLoadedFromFile()
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "[{'name':'sid','value':'abc','path':'/','domain':'127.0.0.1','expires':'2099-01-01T00:00:00','secure':false,'httponly':true}," +
+            string file = UtilsTests.TempFile("[{'name':'sid','value':'abc','path':'/','domain':'127.0.0.1','expires':'2099-01-01T00:00:00','secure':false,'httponly':true}," +
                 "{'name':'nodomain','value':'x','path':'/','domain':'','expires':'2099-01-01T00:00:00','secure':false,'httponly':false}]");
             HttpUtils.LoadCookies(file);
             Assert.Equal("abc", HttpUtils.m_cookieContainer.GetCookies(new Uri(prefix))["sid"].Value);

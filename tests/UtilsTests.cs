@@ -9,7 +9,7 @@ namespace USBShareSDKFAQG.Tests
 {
     public class UtilsTests
     {
-        static string TempFile(string content)
+        internal static string TempFile(string content)
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, content);
